@@ -265,6 +265,17 @@ public class PackageValidator
                             dependenciesFolder,
                             $"{assemblyName.Name}.dll");
 
+                    if (!File.Exists(dependencyPath) &&
+                        Directory.Exists(dependenciesFolder))
+                    {
+                        dependencyPath =
+                            Directory.GetFiles(
+                                dependenciesFolder,
+                                $"{assemblyName.Name}.dll",
+                                SearchOption.AllDirectories)
+                            .FirstOrDefault() ?? dependencyPath;
+                    }
+
                     if (IsWithinFolder(dependenciesFolder, dependencyPath) &&
                         File.Exists(dependencyPath))
                     {

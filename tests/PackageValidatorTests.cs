@@ -32,6 +32,7 @@ public class PackageValidatorTests : IDisposable
     public void PackageWithTranslatorAndDependencyIsValid()
     {
         Assert.True(new PackageValidator().Validate(Package(Manifest())));
+        Assert.True(new PackageValidator().Validate(Package(Manifest(), dependencies: "dependencies/lib")));
     }
 
     [Theory]
@@ -100,11 +101,12 @@ public class PackageValidatorTests : IDisposable
 
     private string Package(
         string? manifest,
-        bool withTranslator = true)
+        bool withTranslator = true,
+        string dependencies = "dependencies")
     {
         var content = Path.Combine(folder, Guid.NewGuid().ToString());
-        Directory.CreateDirectory(Path.Combine(content, "dependencies"));
-        File.WriteAllBytes(Path.Combine(content, "dependencies", "Greeting.dll"), Dependency);
+        Directory.CreateDirectory(Path.Combine(content, dependencies));
+        File.WriteAllBytes(Path.Combine(content, dependencies, "Greeting.dll"), Dependency);
 
         if (withTranslator)
         {
